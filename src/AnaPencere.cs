@@ -202,10 +202,11 @@ namespace Nexo
 
         public void TamEkranYap(bool acik)
         {
-            tam = true;
-            FormBorderStyle = FormBorderStyle.None;
+            tam = acik;
+            FormBorderStyle = acik ? FormBorderStyle.None : FormBorderStyle.Sizable;
             // Assigning Maximized when it is already Maximized does nothing. Passing through
-            // Normal makes the now borderless window maximize again over the whole screen.
+            // Normal makes the window maximize again with its new border: over the whole screen
+            // when borderless, over the working area when it has its border back.
             WindowState = FormWindowState.Normal;   // önceki pencere durumunu sıfırla
             WindowState = FormWindowState.Maximized;
         }

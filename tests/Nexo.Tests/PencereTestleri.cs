@@ -171,6 +171,30 @@ namespace Nexo.Tests
         }
 
         [Fact]
+        public void F11VeSayfaTamEkraniAcipKapatir()
+        {
+            using (var o = new Oturum())
+            {
+                Action f11 = () =>
+                {
+                    o.Ui(() => { o.Ana.Activate(); o.Web.Focus(); });
+                    Process.Start(new ProcessStartInfo("xdotool", "key F11") { UseShellExecute = false }).WaitForExit();
+                };
+                f11();
+                Assert.True(Ortam.Bekle(() => !o.Ana.Tam), "F11 tam ekrandan çıkarmadı");
+                Assert.Equal(FormBorderStyle.Sizable, o.Ui(() => o.Ana.FormBorderStyle));
+                f11();
+                Assert.True(Ortam.Bekle(() => o.Ana.Tam), "F11 tam ekrana geçirmedi");
+                Assert.Equal(FormBorderStyle.None, o.Ui(() => o.Ana.FormBorderStyle));
+
+                Assert.Equal(false, o.Nexo("TamEkranAyarla", false));
+                Assert.True(Ortam.Bekle(() => !(bool)o.Nexo("TamEkranMi")));
+                Assert.Equal(true, o.Nexo("TamEkranAyarla", true));
+                Assert.True(Ortam.Bekle(() => (bool)o.Nexo("TamEkranMi")));
+            }
+        }
+
+        [Fact]
         public void PencereKonumuKapanistaYazilirAcilistaOkunur()
         {
             var konum = new Rectangle(60, 40, 1000, 700);
