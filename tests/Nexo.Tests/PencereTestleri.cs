@@ -47,15 +47,15 @@ namespace Nexo.Tests
             {
                 using (var o = new Oturum(acilisBekle: false))
                 {
-                    var kabul = dinle.AcceptTcpClientAsync();
-                    Assert.True(kabul.Wait(10000), "Nexo adrese bağlanmadı");
+                    Assert.True(Ortam.Bekle(dinle.Pending), "Nexo adrese bağlanmadı");
+                    var baglanti = dinle.AcceptTcpClient();
                     Assert.True(o.Ui(() => o.Acilis.Visible));
                     Assert.Equal(new[] { "Nexo", "Bağlanıyor…", "Sürüm 1.5.3" }, o.Ui(() => o.Acilis.Controls.OfType<Label>().Select(l => l.Text).ToArray()));
                     Assert.NotNull(o.Ui(() => o.Acilis.Controls.OfType<PictureBox>().Single().Image));
                     Assert.True(o.Ana.Tam);
                     Assert.Equal(FormBorderStyle.None, o.Ui(() => o.Ana.FormBorderStyle));
 
-                    kabul.Result.Close();
+                    baglanti.Close();
                     Assert.True(Ortam.Bekle(() => !o.Ui(() => o.Acilis.Visible)), "açılış ekranı kapanmadı");
                 }
             }
