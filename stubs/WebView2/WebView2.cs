@@ -194,12 +194,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             var u = new Uri(uri);
             if (u.Scheme == "about") return "";
-            if (u.Scheme == "data")
-            {
-                int v = uri.IndexOf(',');
-                string veri = Uri.UnescapeDataString(uri.Substring(v + 1));
-                return uri.Substring(0, v).EndsWith(";base64") ? Encoding.UTF8.GetString(Convert.FromBase64String(veri)) : veri;
-            }
+            if (u.Scheme == "data") return Uri.UnescapeDataString(uri.Substring(uri.IndexOf(',') + 1));
             var istek = (HttpWebRequest)WebRequest.Create(u);
             // Only the loopback stand-in server's own certificate is taken without a chain.
             istek.ServerCertificateValidationCallback = (s, c, z, h) => h == SslPolicyErrors.None || u.IsLoopback;
