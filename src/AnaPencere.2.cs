@@ -55,7 +55,7 @@ namespace Nexo
             try
             {
                 using (var st = Assembly.GetExecutingAssembly().GetManifestResourceStream("splash.png"))
-                    if (st != null) logo.Image = Image.FromStream(st);
+                    if (st != null) using (var kaynak = Image.FromStream(st)) logo.Image = new Bitmap(kaynak);
             }
             catch {}
             var ad = new Label { Text = "Nexo", ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 30f), AutoSize = true, BackColor = Color.Transparent };
@@ -187,13 +187,13 @@ namespace Nexo
 
         public bool Tam { get { return tam; } }
 
-        // Once Normal, sonra Maximized: pencere secili monitorun tamamini kaplar.
+        // Once Normal, sonra Maximized: pencere secili monitoru (kenarlikla calisma alanini) kaplar.
         public void TamEkranYap(bool acik)
         {
-            tam = true;
-            FormBorderStyle = FormBorderStyle.None;
-            // Going to Normal first lets the change to Maximized apply again after the border is
-            // removed, so the window covers the full monitor.
+            tam = acik;
+            FormBorderStyle = acik ? FormBorderStyle.None : FormBorderStyle.Sizable;
+            // Going to Normal first lets the change to Maximized apply again after the border
+            // changes, so the window covers the full monitor, or its work area with the border.
             WindowState = FormWindowState.Normal;
             WindowState = FormWindowState.Maximized;
         }

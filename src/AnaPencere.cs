@@ -52,7 +52,7 @@ namespace Nexo
             try
             {
                 using (var st = Assembly.GetExecutingAssembly().GetManifestResourceStream("splash.png"))
-                    if (st != null) logo.Image = Image.FromStream(st);
+                    if (st != null) using (var kaynak = Image.FromStream(st)) logo.Image = new Bitmap(kaynak);
             }
             catch { }
 
