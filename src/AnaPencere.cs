@@ -58,7 +58,7 @@ namespace Nexo
 
             var ad = new Label { Text = "Nexo", ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 30f), AutoSize = true, BackColor = Color.Transparent };
             durum = new Label { Text = "Yükleniyor…", ForeColor = Color.FromArgb(148, 163, 184), Font = new Font("Segoe UI", 11f), AutoSize = true, BackColor = Color.Transparent };
-            var surum = new Label { Text = "Sürüm 1.5.3", ForeColor = Color.FromArgb(71, 85, 105), Font = new Font("Segoe UI", 9f), AutoSize = true, BackColor = Color.Transparent };
+            var surum = new Label { Text = "Sürüm " + Program.Surum, ForeColor = Color.FromArgb(71, 85, 105), Font = new Font("Segoe UI", 9f), AutoSize = true, BackColor = Color.Transparent };
 
             acilis.Controls.Add(logo); acilis.Controls.Add(ad); acilis.Controls.Add(durum); acilis.Controls.Add(surum);
             EventHandler yerles = (s, e) =>
@@ -97,7 +97,7 @@ namespace Nexo
         {
             // One data folder per Windows user. The customer window shares this environment, so
             // both views share the same session data.
-            string veri = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MarketProgrami", "WebData");
+            string veri = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Program.VeriKlasor, "WebData");
             try
             {
                 ortam = await CoreWebView2Environment.CreateAsync(null, veri, null);
@@ -222,7 +222,7 @@ namespace Nexo
 
             try
             {
-                using (var anah = Registry.CurrentUser.OpenSubKey(@"Software\Nexo"))
+                using (var anah = Registry.CurrentUser.OpenSubKey(Program.RegKey))
                 {
                     if (anah == null) return;
                     // Missing values fall back to the current bounds. A value that is not a DWORD
@@ -245,7 +245,7 @@ namespace Nexo
         {
             try
             {
-                using (var anah = Registry.CurrentUser.CreateSubKey(@"Software\Nexo"))
+                using (var anah = Registry.CurrentUser.CreateSubKey(Program.RegKey))
                 {
                     // While maximized, RestoreBounds gives the normal-size rectangle, so the
                     // maximized size is not saved as the normal one.

@@ -75,7 +75,7 @@ namespace Nexo
         private readonly AnaPencere pencere;
         public NexoKopru(AnaPencere p) { pencere = p; }
 
-        public string Surum() { return "1.5.1"; }
+        public string Surum() { return Program.Surum; }
 
         /// <summary>Yazıcı iletişim kutusu açmadan, varsayılan yazıcıya yazdır.</summary>
         public string SessizYazdir()
