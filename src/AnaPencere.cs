@@ -120,11 +120,11 @@ namespace Nexo
 
             c.DocumentTitleChanged += (s, e) =>
             {
-                var bas = c.DocumentTitle?.Replace("Market Stok Takip", "Nexo");
+                var baslik = c.DocumentTitle?.Replace("Market Stok Takip", "Nexo");
                 // For example, "Satış" becomes "Satış — Nexo", while an empty title or one
                 // starting with "http" shows just "Nexo".
-                Text = string.IsNullOrEmpty(bas) || bas.StartsWith("http") ? "Nexo"
-                     : bas == "Nexo" ? bas : bas + " — Nexo";
+                Text = string.IsNullOrEmpty(baslik) || baslik.StartsWith("http") ? "Nexo"
+                     : baslik == "Nexo" ? baslik : baslik + " — Nexo";
             };
 
             // Güvenlik: programın iç sayfalarından dışarı gidilmez — haricî bağlantılar tarayıcıda açılır

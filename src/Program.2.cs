@@ -32,8 +32,7 @@ namespace Nexo
             {
                 try
                 {
-                    string dir = Path.GetDirectoryName(Application.ExecutablePath);
-                    string f = Path.Combine(dir, "adres.txt");
+                    string f = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "adres.txt");
                     if (File.Exists(f))
                     {
                         string u = File.ReadAllText(f).Trim();

@@ -160,7 +160,7 @@ namespace Nexo
             {
                 var tum = YedekDosyalar();
                 // Years are at least 1 and cut to a whole number: 2.7 gives 2, and 0.5 gives 1.
-                DateTime bugun = DateTime.Today, sinir = bugun.AddYears(-(int)Math.Max(1, yil));
+                DateTime sinir = DateTime.Today.AddYears(-(int)Math.Max(1, yil));
                 var eski = tum.Where(x => YedekTarih(x) < sinir).ToArray();
                 return "{\"sayi\":" + tum.Length + ",\"boyut\":" + tum.Sum(x => x.Length) +
                     ",\"enEski\":\"" + (tum.Length > 0 ? tum.Min(x => YedekTarih(x)).ToString("yyyy-MM-dd") : "") +
